@@ -1,0 +1,6 @@
+using Engine.MultiThreading.WebScraper.Override;
+
+namespace WebSiteAuditor.Scraper
+{
+    internal delegate void WebScraperDispatcherStatusInfoHandler(WebScraperDispatcherStatusInfo statusInfo);
+}

@@ -1,0 +1,6 @@
+using Engine.MultiThreading;
+
+namespace WebSiteAuditor
+{
+    public delegate void WebAuditProgressDataHandler(WebAuditProgressDataCollection progressDataCollection);
+}
