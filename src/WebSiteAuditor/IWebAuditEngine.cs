@@ -1,8 +1,5 @@
 using Engine.MultiThreading;
-using Engine.MultiThreading.WebData;
-using Engine.MultiThreading.WebData.Progress;
 using Engine.MultiThreading.WebScraper;
-using Engine.MultiThreading.WebScraper.Compatibility;
 
 namespace WebSiteAuditor
 {

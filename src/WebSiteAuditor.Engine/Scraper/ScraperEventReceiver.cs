@@ -4,7 +4,6 @@ using Engine.MultiThreading.Common;
 using Engine.MultiThreading;
 using Engine.MultiThreading.WebScraper;
 using Engine.MultiThreading.WebScraper.Override;
-using Engine.MultiThreading.WebScraper.NativeData.Data;
 
 namespace WebSiteAuditor.Scraper
 {

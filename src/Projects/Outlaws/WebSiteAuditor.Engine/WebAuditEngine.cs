@@ -426,21 +426,18 @@ namespace WebSiteAuditor
 
 										if (what == item.Value.UniqueNumber)
 										{
-											foreach (string key_t in list.Keys)
+											try
 											{
-												try
-												{
-													string[] groups = key_t.Split(new string[] { "|~" }, StringSplitOptions.None);
+												string[] groups = item_temp.Key.Split(new string[] { "|~" }, StringSplitOptions.None);
 
-													info.MetaTags = new MetaTag[] {
-														new MetaTag(MetaTagName.Description, groups[0]),
-														new MetaTag(MetaTagName.Keywords, groups[1]),
-														new MetaTag(MetaTagName.Title, groups[2])};
-												}
-												catch (Exception ex)
-												{
-													MTLog.Exception(ex);
-												}
+												info.MetaTags = new MetaTag[] {
+													new MetaTag(MetaTagName.Description, groups[0]),
+													new MetaTag(MetaTagName.Keywords, groups[1]),
+													new MetaTag(MetaTagName.Title, groups[2])};
+											}
+											catch (Exception ex)
+											{
+												MTLog.Exception(ex);
 											}
 										}
 									}

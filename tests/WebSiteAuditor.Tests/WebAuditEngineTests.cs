@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace WebSiteAuditor.Tests
+{
+    public class WebAuditEngineTests : IDisposable
+    {
+        private static readonly TimeSpan timeout = TimeSpan.FromSeconds(30);
+
+        private TestSite site = null;
+        private string storagePath = Path.Combine(Path.GetTempPath(), "WebSiteAuditorTests", Guid.NewGuid().ToString("N"));
+        private List<string> states = new List<string>();
+        private ManualResetEventSlim stopped = new ManualResetEventSlim(false);
+        private Dictionary<string, IWebAuditProgressData> pages = new Dictionary<string, IWebAuditProgressData>();
+        private Dictionary<string, string> bodies = new Dictionary<string, string>();
+
+        #region Helpers
+
+        private WebAuditEngine CreateEngine(bool isHolding)
+        {
+            if (site == null)
+            {
+                site = new TestSite(isHolding);
+            }
+            WebAuditEngine engine = new WebAuditEngine();
+            engine.CommonAppDataPath = storagePath;
+            engine.InputData = new WebAuditInputDataForParsing(site.Url);
+            engine.EngineStateChanged += delegate (IWebAuditEngineState state)
+            {
+                lock (states)
+                {
+                    states.Add(state.Description());
+                }
+                if (state.Stopped)
+                {
+                    stopped.Set();
+                }
+            };
+            engine.ReceivedProgressData += delegate (WebAuditProgressDataCollection collection)
+            {
+                lock (pages)
+                {
+                    foreach (IWebAuditProgressData data in collection)
+                    {
+                        if (data.State.Completed || data.State.Aborted)
+                        {
+                            pages.Add(data.RedirectedUrl, data);
+                            bodies[data.RedirectedUrl] = data.PageBody;
+                        }
+                    }
+                }
+            };
+            return engine;
+        }
+
+        private void AuditToEnd()
+        {
+            using (WebAuditEngine engine = CreateEngine(false))
+            {
+                engine.Start(0);
+                Assert.True(stopped.Wait(timeout));
+            }
+        }
+
+        public void Dispose()
+        {
+            site.Dispose();
+        }
+
+        #endregion
+
+        [Fact]
+        public void AuditReportsEveryPageWithTitleMetaTagsAndSortedLinks()
+        {
+            AuditToEnd();
+
+            IWebAuditProgressData home = pages[site.Url];
+            AuditParsedInformation info = (AuditParsedInformation)home.Audit;
+            Assert.True(home.State.Completed);
+            Assert.Equal("Home", home.Title);
+            Assert.Contains("<title>Home</title>", bodies[site.Url]);
+            Assert.Equal(new string[] { "Home page", "home", "Home" }, new string[] { info.MetaTags[0].Value, info.MetaTags[1].Value, info.MetaTags[2].Value });
+            Assert.Equal(site.Url + "favicon.ico", info.Favicon.FullUrl);
+            Assert.Equal(site.Url + "app.js", Assert.Single(info.JSs).FullUrl);
+            Assert.Equal(site.Url + "style.css", Assert.Single(info.CSSs).FullUrl);
+            Assert.True(Assert.Single(info.Images).IsRelative);
+            Assert.Equal("http://offsite.test/page", Assert.Single(info.OffsiteLinks).FullUrl);
+            Assert.Equal(9, info.AllLinks.Count);
+            Assert.True(info.IsSaveCookie);
+            Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), info.LastModifed);
+            Assert.Equal(new DateTime(2026, 12, 31, 10, 0, 0), info.Expires);
+            Assert.NotEqual(DateTime.MinValue, info.Date);
+
+            Assert.Equal("About page", ((AuditParsedInformation)pages[site.Url + "about.html"].Audit).MetaTags[0].Value);
+            Assert.True(((AuditParsedInformation)pages[site.Url + "rss.xml"].Audit).IsRSS);
+            Assert.True(((AuditParsedInformation)pages[site.Url + "sitemap.xml"].Audit).IsSiteMap);
+            Assert.True(pages[site.Url + "logo.png"].State.Completed);
+            Assert.DoesNotContain("http://offsite.test/page", pages.Keys);
+            Assert.Equal(11, pages.Count);
+        }
+
+        [Fact]
+        public void BrokenLinkComesBackAbortedWithStatusCodeAndReferrer()
+        {
+            AuditToEnd();
+
+            IWebAuditProgressData missing = pages[site.Url + "missing.html"];
+            Assert.True(missing.State.Aborted);
+            Assert.Equal(404, missing.Audit.ErrorStatusCode);
+            Assert.Equal(site.Url, missing.ReferrerUrl);
+        }
+
+        [Fact]
+        public void StatesRunFromStartingToStoppedAndMisuseThrows()
+        {
+            using (WebAuditEngine engine = CreateEngine(false))
+            {
+                Assert.Throws<Exception>(delegate { new WebAuditEngine(); });
+                engine.InputData = null;
+                Assert.Throws<Exception>(delegate { engine.Start(0); });
+                engine.InputData = new WebAuditInputDataForParsing(site.Url);
+                engine.Start(0);
+                Assert.True(stopped.Wait(timeout));
+            }
+            Assert.Equal(new string[] { "Starting", "Started", "Stopped" }, states.ToArray());
+            new WebAuditEngine().Dispose();
+        }
+    }
+}
