@@ -239,7 +239,7 @@ namespace Engine.MultiThreading.WebScraper
                 NewUrlInfo task = null;
                 lock (locker)
                 {
-                    if ((running.Count < threads) && (waiting.Count > 0) && !cancel.IsCancellationRequested)
+                    if (resumed.IsSet && (running.Count < threads) && (waiting.Count > 0) && !cancel.IsCancellationRequested)
                     {
                         task = waiting.Dequeue();
                         processing.Add(task.TaskUniqueName, task);
@@ -254,7 +254,7 @@ namespace Engine.MultiThreading.WebScraper
                 {
                     running.Remove(await Task.WhenAny(running));
                 }
-                else
+                else if (resumed.IsSet || cancel.IsCancellationRequested)
                 {
                     break;
                 }

@@ -16,6 +16,10 @@ namespace WebSiteAuditor.Tests
         private ManualResetEventSlim stopped = new ManualResetEventSlim(false);
         private Dictionary<string, IWebAuditProgressData> pages = new Dictionary<string, IWebAuditProgressData>();
         private Dictionary<string, string> bodies = new Dictionary<string, string>();
+        private ManualResetEventSlim heldUnderWay = new ManualResetEventSlim(false);
+        private ManualResetEventSlim heldDone = new ManualResetEventSlim(false);
+        private int processedWhileHeld = 0;
+        private int totalWhileHeld = 0;
 
         #region Helpers
 
@@ -49,6 +53,16 @@ namespace WebSiteAuditor.Tests
                         {
                             pages.Add(data.RedirectedUrl, data);
                             bodies[data.RedirectedUrl] = data.PageBody;
+                            if (data.RedirectedUrl.EndsWith("held.html"))
+                            {
+                                heldDone.Set();
+                            }
+                        }
+                        else if (data.OriginalUrl.EndsWith("held.html") && (data.State.Requesting || data.State.Downloading || data.State.Parsing))
+                        {
+                            processedWhileHeld = collection.ProcessedUrls;
+                            totalWhileHeld = collection.TotalUrls;
+                            heldUnderWay.Set();
                         }
                     }
                 }
@@ -62,6 +76,15 @@ namespace WebSiteAuditor.Tests
             {
                 engine.Start(0);
                 Assert.True(stopped.Wait(timeout));
+            }
+        }
+
+        private void CollectUntil(WebAuditEngine engine, ManualResetEventSlim signal)
+        {
+            for (int i = 0; !signal.Wait(100); i++)
+            {
+                Assert.True(i < 300);
+                engine.CollectProgressData();
             }
         }
 
@@ -127,6 +150,57 @@ namespace WebSiteAuditor.Tests
             }
             Assert.Equal(new string[] { "Starting", "Started", "Stopped" }, states.ToArray());
             new WebAuditEngine().Dispose();
+        }
+
+        [Fact]
+        public void ProgressShowsHeldPageUnderWayAndUnprocessed()
+        {
+            using (WebAuditEngine engine = CreateEngine(true))
+            {
+                engine.Start(0);
+                Assert.True(site.HeldRequested.Wait(timeout));
+                CollectUntil(engine, heldUnderWay);
+                Assert.True(processedWhileHeld < totalWhileHeld);
+
+                site.Release.Set();
+                CollectUntil(engine, stopped);
+                Assert.True(heldDone.IsSet);
+                Assert.Equal("Stopped", states[states.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void StopWhilePausedAndHoldingEndsAborted()
+        {
+            using (WebAuditEngine engine = CreateEngine(true))
+            {
+                engine.Start(0);
+                Assert.True(site.HeldRequested.Wait(timeout));
+                engine.Pause();
+                engine.Stop();
+                Assert.True(stopped.Wait(timeout));
+                Assert.True(engine.State.Stopped && engine.State.WasAborted);
+            }
+            Assert.Equal(new string[] { "Paused", "Stopping", "Aborted" }, states.GetRange(states.Count - 3, 3).ToArray());
+            Assert.DoesNotContain(site.Url + "held.html", pages.Keys);
+        }
+
+        [Fact]
+        public void PauseHoldsBackNewRequestsUntilResume()
+        {
+            using (WebAuditEngine engine = CreateEngine(true))
+            {
+                engine.Start(0);
+                Assert.True(site.HeldRequested.Wait(timeout));
+                engine.Pause();
+                site.Release.Set();
+                CollectUntil(engine, heldDone);
+                Assert.DoesNotContain("/after.html", site.Requested);
+
+                engine.Resume();
+                CollectUntil(engine, stopped);
+                Assert.True(pages[site.Url + "after.html"].State.Completed);
+            }
         }
     }
 }
