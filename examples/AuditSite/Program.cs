@@ -13,7 +13,7 @@ namespace AuditSite
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("Usage: AuditSite <start url>");
+                Console.WriteLine("Usage: AuditSite <start url> [stored session id]");
                 return 1;
             }
 
@@ -27,7 +27,15 @@ namespace AuditSite
                 engine.Stop();
             };
 
-            engine.Start(0);
+            if (args.Length > 1)
+            {
+                engine.Start(int.Parse(args[1]));
+            }
+            else
+            {
+                engine.Start(0);
+                Console.WriteLine("Session: " + engine.CurrentSessionID);
+            }
             while (!engine.State.Stopped)
             {
                 Thread.Sleep(500);

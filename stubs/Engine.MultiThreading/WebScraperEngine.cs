@@ -56,6 +56,7 @@ namespace Engine.MultiThreading.WebScraper
         private Dictionary<string, WebScraperTaskStatusInfo> processing = new Dictionary<string, WebScraperTaskStatusInfo>();
         private Queue<NewUrlInfo> waiting = new Queue<NewUrlInfo>();
         private HashSet<string> taken = new HashSet<string>();
+        private string[] storedSession = null;
         private int totalTasks = 0;
         private int finishedTasks = 0;
         private Regex absoluteLink = new Regex("^https?:", RegexOptions.IgnoreCase);
@@ -129,23 +130,71 @@ namespace Engine.MultiThreading.WebScraper
             {
                 sessionId++;
             }
-            File.WriteAllText(SessionFileName(sessionId), "Title\t" + group + " " + title + "\n");
+            File.WriteAllText(SessionFileName(sessionId), "Session\t" + group + "\t" + title + "\n");
             return sessionId;
         }
 
         public void LoadSession(int sessionId)
         {
+            if (!File.Exists(SessionFileName(sessionId)))
+            {
+                throw new ArgumentException("Session " + sessionId + " is not stored in " + StoragePath + ".");
+            }
+            Settings["SessionId"] = sessionId;
+            storedSession = File.ReadAllLines(SessionFileName(sessionId));
         }
 
+        /// <summary>
+        /// Queues the start URL, or for a continued session the URLs that were still waiting, skipping the finished ones.
+        /// </summary>
         public void InitSessionData()
         {
-            NewUrlInfo start = new NewUrlInfo();
-            start.Url = new Uri(Settings["StartUrl"].ToString()).GetLeftPart(UriPartial.Query);
-            Queue(start);
+            if (!(bool)Settings["IsContinueSavedSession"])
+            {
+                NewUrlInfo start = new NewUrlInfo();
+                start.Url = new Uri(Settings["StartUrl"].ToString()).GetLeftPart(UriPartial.Query);
+                Queue(start);
+                return;
+            }
+            foreach (string line in storedSession)
+            {
+                string[] parts = line.Split('\t');
+                if (parts[0] == "Done")
+                {
+                    taken.Add(parts[1]);
+                }
+                else if (parts[0] == "Wait")
+                {
+                    NewUrlInfo task = new NewUrlInfo();
+                    task.Url = parts[1];
+                    task.ReferrerUrl = parts[2];
+                    task.ParentTaskUniqueName = parts[3];
+                    Queue(task);
+                }
+            }
         }
 
+        /// <summary>
+        /// Saves the start URL, the URLs finished and those still waiting into the session's file.
+        /// </summary>
         public void CloseSession(bool isAborted)
         {
+            string fileName = SessionFileName((int)Settings["SessionId"]);
+            StringBuilder text = new StringBuilder(File.ReadAllLines(fileName)[0] + "\nStartUrl\t" + Settings["StartUrl"] + "\n");
+            lock (locker)
+            {
+                HashSet<string> finished = new HashSet<string>(taken);
+                foreach (NewUrlInfo task in waiting)
+                {
+                    finished.Remove(task.Url);
+                    text.Append("Wait\t" + task.Url + "\t" + task.ReferrerUrl + "\t" + task.ParentTaskUniqueName + "\n");
+                }
+                foreach (string url in finished)
+                {
+                    text.Append("Done\t" + url + "\n");
+                }
+            }
+            File.WriteAllText(fileName, text.ToString());
         }
         #endregion
 

@@ -202,5 +202,38 @@ namespace WebSiteAuditor.Tests
                 Assert.True(pages[site.Url + "after.html"].State.Completed);
             }
         }
+
+        [Fact]
+        public void StoppedSessionContinuesWithOnlyThePagesNotYetReported()
+        {
+            int sessionId;
+            using (WebAuditEngine engine = CreateEngine(true))
+            {
+                engine.Start(0);
+                sessionId = engine.CurrentSessionID;
+                Assert.True(site.HeldRequested.Wait(timeout));
+                engine.Stop();
+                Assert.True(stopped.Wait(timeout));
+            }
+            List<string> reported = new List<string>(pages.Keys);
+            pages.Clear();
+            stopped.Reset();
+            site.Release.Set();
+
+            using (WebAuditEngine engine = CreateEngine(true))
+            {
+                Assert.Throws<ArgumentException>(delegate { engine.Start(sessionId + 1); });
+                engine.Start(sessionId);
+                Assert.True(stopped.Wait(timeout));
+                Assert.False(engine.State.WasAborted);
+            }
+            Assert.Contains(site.Url + "held.html", pages.Keys);
+            Assert.Contains(site.Url + "after.html", pages.Keys);
+            foreach (string url in reported)
+            {
+                Assert.DoesNotContain(url, pages.Keys);
+            }
+            Assert.Equal(11, reported.Count + pages.Count);
+        }
     }
 }
