@@ -14,6 +14,7 @@ namespace WebSiteAuditor.Tests
     internal class TestSite : IDisposable
     {
         public string Url;
+        public string ClosedPortUrl;
         public ManualResetEventSlim Release;
         public ManualResetEventSlim HeldRequested = new ManualResetEventSlim(false);
         public List<string> Requested = new List<string>();
@@ -24,12 +25,17 @@ namespace WebSiteAuditor.Tests
         public TestSite(bool isHolding)
         {
             Release = new ManualResetEventSlim(!isHolding);
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            ClosedPortUrl = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/closed.html";
+            closed.Stop();
+
             pages["/"] = "<html><head><title>Home</title><meta name=\"description\" content=\"Home page\"><meta name=\"keywords\" content=\"home\">" +
                 "<link rel=\"icon\" href=\"/favicon.ico\"><link rel=\"stylesheet\" href=\"style.css\"><script src=\"/app.js\"></script>" +
                 "<link rel=\"alternate\" href=\"/rss.xml\"></head><body><img src=\"logo.png\"><a href=\"about.html\">About</a>" +
                 "<a href=\"http://offsite.test/page\">Off</a><a href=\"/sitemap.xml\">Map</a><a href=\"/missing.html\">Missing</a></body></html>";
             pages["/about.html"] = "<html><head><title>About</title><meta name=\"description\" content=\"About page\"><meta name=\"keywords\" content=\"about\"></head>" +
-                "<body><a href=\"/\">Home</a><a href=\"held.html\">Held</a></body></html>";
+                "<body><a href=\"/\">Home</a><a href=\"held.html\">Held</a><a href=\"" + ClosedPortUrl + "\">Closed</a></body></html>";
             pages["/held.html"] = "<html><head><title>Held</title></head><body><a href=\"after.html\">After</a></body></html>";
             pages["/after.html"] = "<html><head><title>After</title></head></html>";
             pages["/favicon.ico"] = "icon";

@@ -91,6 +91,7 @@ namespace WebSiteAuditor.Tests
         public void Dispose()
         {
             site.Dispose();
+            Directory.Delete(storagePath, true);
         }
 
         #endregion
@@ -122,11 +123,11 @@ namespace WebSiteAuditor.Tests
             Assert.True(((AuditParsedInformation)pages[site.Url + "sitemap.xml"].Audit).IsSiteMap);
             Assert.True(pages[site.Url + "logo.png"].State.Completed);
             Assert.DoesNotContain("http://offsite.test/page", pages.Keys);
-            Assert.Equal(11, pages.Count);
+            Assert.Equal(12, pages.Count);
         }
 
         [Fact]
-        public void BrokenLinkComesBackAbortedWithStatusCodeAndReferrer()
+        public void BrokenLinksComeBackAbortedWithStatusCodeAndReferrer()
         {
             AuditToEnd();
 
@@ -134,6 +135,8 @@ namespace WebSiteAuditor.Tests
             Assert.True(missing.State.Aborted);
             Assert.Equal(404, missing.Audit.ErrorStatusCode);
             Assert.Equal(site.Url, missing.ReferrerUrl);
+            Assert.True(pages[site.ClosedPortUrl].State.Aborted);
+            Assert.Equal(-1, pages[site.ClosedPortUrl].Audit.ErrorStatusCode);
         }
 
         [Fact]
@@ -233,7 +236,7 @@ namespace WebSiteAuditor.Tests
             {
                 Assert.DoesNotContain(url, pages.Keys);
             }
-            Assert.Equal(11, reported.Count + pages.Count);
+            Assert.Equal(12, reported.Count + pages.Count);
         }
     }
 }
