@@ -130,17 +130,13 @@ namespace Engine.MultiThreading.Web.HTTP
     public static class HTTPUtils
     {
         /// <summary>
-        /// True when link is on another host than url (a subdomain counts as the same site when isSubdomainOnsite).
+        /// True when link is on another host than url.
         /// </summary>
         public static bool IsOffsite(string url, string link, bool isSubdomainOnsite)
         {
             Uri site;
             Uri target;
             if (!Uri.TryCreate(url, UriKind.Absolute, out site) || !Uri.TryCreate(link, UriKind.Absolute, out target))
-            {
-                return false;
-            }
-            if (isSubdomainOnsite && target.Host.EndsWith("." + site.Host, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
