@@ -161,7 +161,6 @@ namespace WebSiteAuditor
 		WebScraperEngine.UrlFilter uFilter = new WebScraperEngine.UrlFilter();
 		WebScraperEngine.EmailFilter eFilter = new WebScraperEngine.EmailFilter();
 		WebScraperEngine.FaxPhoneFilter pFilter = new WebScraperEngine.FaxPhoneFilter();
-		SearchCustomDataCollection customDataSearchCollection = new SearchCustomDataCollection();
 
 		webScraperEngine.Settings["StartUrl"] = (InputData as WebAuditInputDataForParsing).StartUrl;
 
@@ -356,16 +355,16 @@ namespace WebSiteAuditor
 							{
 								try
 								{
-									WebAuditProgressData temp = CreateWebAuditProgressData(
+									WebAuditProgressData progressData = CreateWebAuditProgressData(
 											"Error",
 											badItem.Value.TaskUniqueName, badItem.Value.ParentTaskUniqueName,
 											badItem.Value.ReferrerUrl, badItem.Value.OriginalUrl, badItem.Key,
 											string.Empty, badItem.Value.DownloadedSize, badItem.Value.UrlSize,
 											string.Empty, string.Empty, badItem.Value.ErrorMessage);
 
-									temp.Audit.ResponseTime = badItem.Value.ResponseTime;
+									progressData.Audit.ResponseTime = badItem.Value.ResponseTime;
 
-									progressDataCollection.Add(temp);
+									progressDataCollection.Add(progressData);
 								}
 								catch (Exception ex)
 								{
@@ -378,35 +377,33 @@ namespace WebSiteAuditor
 							statusInfo.NewBadURLs.Clear();
 						}
 
-						Dictionary<string, string> repeater = new Dictionary<string, string>();
+						Dictionary<string, string> addedUniqueNumbers = new Dictionary<string, string>();
 
 						foreach (KeyValuePair<string, NewUrlInfo> item in statusInfo.NewUrls)
 						{
 							try
 							{
-								WebAuditProgressData temp = CreateWebAuditProgressData(
+								WebAuditProgressData progressData = CreateWebAuditProgressData(
 										"Parsed",
 										item.Value.TaskUniqueName, item.Value.ParentTaskUniqueName,
 										item.Value.ReferrerUrl, item.Value.OriginalUrl, item.Key, item.Value.Title,
 										item.Value.DownloadedSize, item.Value.UrlSize,
 										item.Value.BodyCharacterSet, item.Value.PageBodyFileName, string.Empty);
 
-								if (!repeater.ContainsKey(item.Value.UniqueNumber))
+								if (!addedUniqueNumbers.ContainsKey(item.Value.UniqueNumber))
 								{
-									repeater.Add(item.Value.UniqueNumber, item.Key);
+									addedUniqueNumbers.Add(item.Value.UniqueNumber, item.Key);
 								} 
 								else
 								{
 									continue;
 								}
 
-								AuditParsedInformation info = temp.Audit as AuditParsedInformation;
+								AuditParsedInformation info = progressData.Audit as AuditParsedInformation;
 
 								if (item.Value.IsXml)
 								{
-									bool isRss = IsContainsNameInLink(item.Value.RedirectedUrl, rssNames);
-									
-									if (isRss)
+									if (IsContainsNameInLink(item.Value.RedirectedUrl, rssNames))
 									{
 										info.IsRSS = true;
 									}
@@ -420,15 +417,13 @@ namespace WebSiteAuditor
 								{
 									Dictionary<string, HashAndValue> list = statusInfo.ParsedData["MetaTag"];
 
-									foreach (KeyValuePair<string, HashAndValue> item_temp in list)
+									foreach (KeyValuePair<string, HashAndValue> metaTagItem in list)
 									{
-										string what = item_temp.Value.Value;
-
-										if (what == item.Value.UniqueNumber)
+										if (metaTagItem.Value.Value == item.Value.UniqueNumber)
 										{
 											try
 											{
-												string[] groups = item_temp.Key.Split(new string[] { "|~" }, StringSplitOptions.None);
+												string[] groups = metaTagItem.Key.Split(new string[] { "|~" }, StringSplitOptions.None);
 
 												info.MetaTags = new MetaTag[] {
 													new MetaTag(MetaTagName.Description, groups[0]),
@@ -447,17 +442,15 @@ namespace WebSiteAuditor
 								{
 									Dictionary<string, HashAndValue> list = statusInfo.ParsedData["Link"];
 
-									foreach (KeyValuePair<string, HashAndValue> item_temp in list)
+									foreach (KeyValuePair<string, HashAndValue> linkItem in list)
 									{
-										string what = item_temp.Value.Value;
-
-										if (item.Value.UniqueNumber == what)
+										if (item.Value.UniqueNumber == linkItem.Value.Value)
 										{
 											string fullUrl = string.Empty;
 											string originalLink = string.Empty;
 											bool isRelative = false;
 
-											HyperLinkInfo.SplitCompositeLink(item_temp.Key, ref fullUrl, ref originalLink, ref isRelative);
+											HyperLinkInfo.SplitCompositeLink(linkItem.Key, ref fullUrl, ref originalLink, ref isRelative);
 
 											ChildLink link = new ChildLink(fullUrl, originalLink, HTTPUtils.IsOffsite(item.Key, fullUrl, false), isRelative);
 
@@ -498,7 +491,7 @@ namespace WebSiteAuditor
 								info.Date = EngineUtils.ParseDateTime(item.Value.Date);
 								info.Expires = EngineUtils.ParseDateTime(item.Value.Expires);
 								
-								progressDataCollection.Add(temp);
+								progressDataCollection.Add(progressData);
 							}
 							catch (Exception ex)
 							{
@@ -562,21 +555,21 @@ namespace WebSiteAuditor
 				long downloadedSize, long size,
 				string bodyCharacterSet, string pageBodyFileName, string error)
 		{
-			WebAuditProgressData temp = new WebAuditProgressData();
-			SetProgressDataState(temp, stateDescription);
+			WebAuditProgressData progressData = new WebAuditProgressData();
+			SetProgressDataState(progressData, stateDescription);
 
-			temp.UrlUniqueKey = taskUniqueName;
-			temp.ReferrerUrl = referrerUrl;
-			temp.ReferrerUrlUniqueKey = parentTaskUniqueName;
-			temp.OriginalUrl = originalUrl;
-			temp.RedirectedUrl = redirectedUrl;
-			temp.Title = title;
-			temp.DownloadedSize = downloadedSize;
-			temp.Size = size;
-			temp.BodyCharacterSet = bodyCharacterSet;
-			temp.PageBodyFileName = pageBodyFileName;
+			progressData.UrlUniqueKey = taskUniqueName;
+			progressData.ReferrerUrl = referrerUrl;
+			progressData.ReferrerUrlUniqueKey = parentTaskUniqueName;
+			progressData.OriginalUrl = originalUrl;
+			progressData.RedirectedUrl = redirectedUrl;
+			progressData.Title = title;
+			progressData.DownloadedSize = downloadedSize;
+			progressData.Size = size;
+			progressData.BodyCharacterSet = bodyCharacterSet;
+			progressData.PageBodyFileName = pageBodyFileName;
 			
-			temp.Audit.Error = error;
+			progressData.Audit.Error = error;
 			
 			if (!string.IsNullOrEmpty(error))
 			{
@@ -584,15 +577,15 @@ namespace WebSiteAuditor
 				
 				if (match.Success)
 				{
-					temp.Audit.ErrorStatusCode = int.Parse(match.Value);
+					progressData.Audit.ErrorStatusCode = int.Parse(match.Value);
 				} 
 				else
 				{
-					temp.Audit.ErrorStatusCode = -1;
+					progressData.Audit.ErrorStatusCode = -1;
 				}
 			}
 
-			return temp;
+			return progressData;
 		}
 
 		private void SetProgressDataState(WebAuditProgressData data, string stateDescription)
