@@ -51,8 +51,7 @@ namespace WebSiteAuditor
 
         public IEnumerator GetEnumerator()
         {
-            return (IEnumerator)
-                progressDataCollection.GetEnumerator();
+            return progressDataCollection.GetEnumerator();
         }
         public void Add(IWebAuditProgressData data)
         {

@@ -25,7 +25,7 @@ namespace WebSiteAuditor.Scraper
             this.ownerEngine = ownerEngine;
         }
 
-        #region IDispatcherStatusReceierGUI members
+        #region IDispatcherStatusReceiverGUI members
         public object OwnerEngine
         {
             set
